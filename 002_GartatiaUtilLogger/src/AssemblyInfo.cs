@@ -67,7 +67,9 @@ namespace Gartatia.Util.Logger
             {
                 if (string.IsNullOrEmpty(_AssemblyVersion))
                 {
-                    _AssemblyVersion = GetAttribute<AssemblyVersionAttribute>();
+                    // The compiler keeps AssemblyVersionAttribute as the assembly's version, not as an
+                    // attribute, so the version is read from the assembly's name.
+                    _AssemblyVersion = Assembly.GetName().Version.ToString();
                 }
 
                 return _AssemblyVersion;
