@@ -220,31 +220,39 @@ namespace SqlServerStandIn
             {
                 return Execute((string)parameters[0].Value, parameters.Skip(2), DoneInProc);
             }
-            string[] procedure = FindProcedure(Name(name == "sp_procedure_params_100_managed" ? (string)parameters[0].Value : name));
             if (name == "sp_procedure_params_100_managed")
             {
-                List<object[]> rows = new List<object[]>();
-                if (procedure != null)
-                {
-                    rows.Add(new object[] { "@RETURN_VALUE", (short)4, (short)SqlDbType.Int, DBNull.Value });
-                    foreach (Match declaration in Declaration.Matches(procedure[0]))
-                    {
-                        Group size = declaration.Groups[3];
-                        rows.Add(new object[]
-                        {
-                            declaration.Groups[1].Value, (short)1, (short)Enum.Parse<SqlDbType>(declaration.Groups[2].Value, true),
-                            !size.Success ? DBNull.Value : size.Value.Equals("max", StringComparison.OrdinalIgnoreCase) ? -1 : int.Parse(size.Value)
-                        });
-                    }
-                }
-                WriteResult(new[] { "PARAMETER_NAME", "PARAMETER_TYPE", "MANAGED_DATA_TYPE", "CHARACTER_MAXIMUM_LENGTH" }, rows, DoneInProc);
+                WriteProcedureParameters(FindProcedure(Name((string)parameters[0].Value)));
                 return -1;
             }
+            string[] procedure = FindProcedure(name);
             if (procedure == null)
             {
                 throw new InvalidOperationException("Could not find stored procedure '" + name + "'.");
             }
             return Execute(procedure[1], parameters, DoneInProc);
+        }
+
+        /// <summary>
+        /// Answers DeriveParameters: @RETURN_VALUE, then each declared parameter as input.
+        /// </summary>
+        private void WriteProcedureParameters(string[] procedure)
+        {
+            List<object[]> rows = new List<object[]>();
+            if (procedure != null)
+            {
+                rows.Add(new object[] { "@RETURN_VALUE", (short)4, (short)SqlDbType.Int, DBNull.Value });
+                foreach (Match declaration in Declaration.Matches(procedure[0]))
+                {
+                    Group size = declaration.Groups[3];
+                    rows.Add(new object[]
+                    {
+                        declaration.Groups[1].Value, (short)1, (short)Enum.Parse<SqlDbType>(declaration.Groups[2].Value, true),
+                        !size.Success ? DBNull.Value : size.Value.Equals("max", StringComparison.OrdinalIgnoreCase) ? -1 : int.Parse(size.Value)
+                    });
+                }
+            }
+            WriteResult(new[] { "PARAMETER_NAME", "PARAMETER_TYPE", "MANAGED_DATA_TYPE", "CHARACTER_MAXIMUM_LENGTH" }, rows, DoneInProc);
         }
 
         /// <summary>
@@ -546,14 +554,18 @@ namespace SqlServerStandIn
             // nvarchar(max) comes in chunks, each with its length, ended by a chunk of none.
             long total = BitConverter.ToInt64(_in, _pos);
             _pos += 8;
-            MemoryStream text = new MemoryStream();
-            for (int chunk = BitConverter.ToInt32(_in, _pos); total != -1 && chunk != 0; chunk = BitConverter.ToInt32(_in, _pos))
+            if (total == -1)
             {
-                text.Write(_in, _pos + 4, chunk);
-                _pos += 4 + chunk;
+                return null;
             }
-            _pos += total == -1 ? 0 : 4;
-            return total == -1 ? null : Encoding.Unicode.GetString(text.ToArray());
+            MemoryStream text = new MemoryStream();
+            for (int chunk; (chunk = BitConverter.ToInt32(_in, _pos)) != 0; _pos += chunk)
+            {
+                _pos += 4;
+                text.Write(_in, _pos, chunk);
+            }
+            _pos += 4;
+            return Encoding.Unicode.GetString(text.ToArray());
         }
         #endregion
     }
