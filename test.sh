@@ -12,4 +12,5 @@ until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do
     kill -0 $standin
     sleep 0.2
 done
-MONO_EVENTLOG_TYPE="local:$work/eventlog" xvfb-run -a dotnet test tests --no-build
+# LC_ALL=C gives Mono a default code page other than UTF-8.
+LC_ALL=C MONO_EVENTLOG_TYPE="local:$work/eventlog" xvfb-run -a dotnet test tests --no-build

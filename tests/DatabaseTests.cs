@@ -113,6 +113,20 @@ namespace Gartatia.Tests
         }
 
         [Fact]
+        public void D2_ExecuteXmlReaderClosesAConnectionOfItsOwnAndTheCommandRunsAgain()
+        {
+            int id = Insert(_name);
+            SqlDatabase database = new SqlDatabase(ConnectionString + ";Max Pool Size=1;Connect Timeout=2");
+            DbCommand command = database.CreateCommand(CommandType.Text, "SELECT Id FROM People WHERE Name = @Name FOR XML RAW", new SqlParameter("@Name", _name));
+
+            Xml(database.ExecuteXmlReader("SELECT Id FROM People FOR XML RAW"));
+            string first = Xml(database.ExecuteXmlReader(command));
+
+            Assert.Equal(string.Format("<row Id=\"{0}\" />", id), first);
+            Assert.Equal(first, Xml(database.ExecuteXmlReader(command)));
+        }
+
+        [Fact]
         public void D2_ExecuteXmlReaderInATransactionSeesItsRowUntilRollback()
         {
             string query = "SELECT Name FROM People WHERE Name = @Name FOR XML AUTO";
@@ -189,13 +203,14 @@ namespace Gartatia.Tests
         }
 
         [Fact]
-        public void D5_ExecuteScalarReturnsTheFirstValueOnAConnectionItCloses()
+        public void D5_ExecuteScalarReturnsTheFirstValueOnAConnectionItClosesAndRunsAgain()
         {
             int id = Insert(_name);
             DbCommand command = _database.CreateCommand(CommandType.Text, "SELECT Name, Id FROM People WHERE Id = @Id", new SqlParameter("@Id", id));
 
             Assert.Equal(_name, _database.ExecuteScalar(command));
-            Assert.Equal(ConnectionState.Closed, command.Connection.State);
+            Assert.Equal(_name, _database.ExecuteScalar(command));
+            Assert.Null(command.Connection);
         }
     }
 }

@@ -120,6 +120,29 @@ namespace Gartatia.Tests
         }
 
         [Fact]
+        public void L3_ALineFromAWorkerThreadIsShownOnTheControlsOwnThread()
+        {
+            ConfigLogger.EnableDebugLog = true;
+            TextBox textBox = new TextBox { Multiline = true };
+            textBox.CreateControl();
+            ControlTraceListener.TraceingControl = textBox;
+            int shownOn = 0;
+            textBox.TextChanged += delegate { shownOn = Thread.CurrentThread.ManagedThreadId; };
+
+            Thread worker = new Thread(() => _logger.Write(Severity.Information, "from a worker"));
+            worker.Start();
+            worker.Join();
+            for (int i = 0; i < 100 && shownOn == 0; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+
+            Assert.Equal(Thread.CurrentThread.ManagedThreadId, shownOn);
+            Assert.Contains("Information: from a worker", textBox.Text);
+        }
+
+        [Fact]
         public void L4_EventLogEntriesStandUnderTheProductInTheCompanyLog()
         {
             ConfigLogger.EnableEventLog = true;
@@ -175,7 +198,7 @@ namespace Gartatia.Tests
             ConfigLogger.EnableXmlLog = true;
 
             _logger.Write(Severity.Warning, "first <entry> & {0}", 1);
-            _logger.Write(Severity.Error, "second");
+            _logger.Write(Severity.Error, "second, naïve café");
 
             string wrapper = Directory.GetFiles(Path.Combine(_logPath, Product), "*.XML").Single();
             Assert.True(File.Exists(Path.Combine(_logPath, Product, "XmlFlagment", Path.GetFileNameWithoutExtension(wrapper) + ".TXT")));
@@ -189,7 +212,7 @@ namespace Gartatia.Tests
             Assert.Equal(2, logs.Count);
             Assert.Equal("Warning", logs[0]["Severity"].InnerText);
             Assert.Equal("first <entry> & 1", logs[0]["Message"].InnerText);
-            Assert.Equal("second", logs[1]["Message"].InnerText);
+            Assert.Equal("second, naïve café", logs[1]["Message"].InnerText);
             Assert.True(DateTime.Now - DateTime.Parse(logs[1]["Time"].InnerText) < TimeSpan.FromMinutes(1));
         }
 

@@ -96,7 +96,7 @@ namespace Gartatia.Util.Database
         /// </summary>
         /// <param name="command">
         ///     The <see cref="DbCommand"/> to execute; its own connection is used, opened when closed,
-        ///     otherwise a new connection that is closed afterwards.
+        ///     otherwise a new connection that is closed afterwards and taken off the command.
         /// </param>
         /// <returns>The first value of the result, or <c>null</c> when there is none.</returns>
         public object ExecuteScalar(DbCommand command)
@@ -114,7 +114,16 @@ namespace Gartatia.Util.Database
             using (ConnectionWrapper wrapper = GetOpenConnection(true))
             {
                 command.Connection = wrapper.Connection;
-                return command.ExecuteScalar();
+                try
+                {
+                    return command.ExecuteScalar();
+                }
+                finally
+                {
+                    // A disposed connection loses its connection string, so the command is left
+                    // without it and can be run again.
+                    command.Connection = null;
+                }
             }
         }
 

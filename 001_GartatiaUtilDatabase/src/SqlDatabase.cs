@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.Common;
 using System.Xml;
+using System.Xml.XPath;
 
 namespace Gartatia.Util.Database
 {
@@ -58,10 +59,23 @@ namespace Gartatia.Util.Database
             else
             {
                 // The connection comes from the wrapper and is cast to SqlConnection, so the base
-                // factory must yield SqlClient connections.
-                ConnectionWrapper wrapper = GetOpenConnection(false);
-
-                command.Connection = (SqlConnection)wrapper.Connection;
+                // factory must yield SqlClient connections. The reader cannot close it, so the result
+                // is read into memory and the connection closed before the command is left without it.
+                using (ConnectionWrapper wrapper = GetOpenConnection(true))
+                {
+                    command.Connection = (SqlConnection)wrapper.Connection;
+                    try
+                    {
+                        using (XmlReader reader = ((SqlCommand)command).ExecuteXmlReader())
+                        {
+                            return new XPathDocument(reader).CreateNavigator().ReadSubtree();
+                        }
+                    }
+                    finally
+                    {
+                        command.Connection = null;
+                    }
+                }
             }
 
             // The cast throws InvalidCastException for any command that is not a SqlCommand; only

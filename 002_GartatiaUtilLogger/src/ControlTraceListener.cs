@@ -38,6 +38,12 @@ namespace Gartatia.Util.Logger
         {
             if (message != null)
             {
+                if (TraceingControl.InvokeRequired)
+                {
+                    // A line from another thread is handed to the control's own thread.
+                    TraceingControl.BeginInvoke(new Action<string>(Write), message);
+                    return;
+                }
                 // New text goes first, so the control shows newest lines at the top; the buffer is
                 // never trimmed.
                 _sb.Insert(0,message);
@@ -54,6 +60,11 @@ namespace Gartatia.Util.Logger
         {
             if (message != null)
             {
+                if (TraceingControl.InvokeRequired)
+                {
+                    TraceingControl.BeginInvoke(new Action<string>(WriteLine), message);
+                    return;
+                }
                 _sb.Insert(0, message + Environment.NewLine);
 
                 TraceingControl.Text = _sb.ToString();

@@ -29,9 +29,11 @@ namespace Gartatia.Util.Logger
                 // The company name becomes the custom log that holds the new source.
                 EventLog.CreateEventSource(source, AssemblyInfo.CompanyName);
             }
-            EventLog log = new EventLog();
-            log.Source = source;
-            log.WriteEntry(msg, ConvertSeverity(severity));
+            using (EventLog log = new EventLog())
+            {
+                log.Source = source;
+                log.WriteEntry(msg, ConvertSeverity(severity));
+            }
         }
 
         /// <summary>

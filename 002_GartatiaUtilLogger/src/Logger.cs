@@ -13,13 +13,17 @@ namespace Gartatia.Util.Logger
     public class Logger
     {
         private static Logger _Log;
+        private static object logLocker = new object();
         public static Logger Log
         {
             get
             {
-                // The singleton is keyed to whichever assembly first reads Log, and is not created
-                // under a lock.
-                if (_Log == null) _Log = new Logger(Assembly.GetCallingAssembly());
+                // The singleton is keyed to whichever assembly first reads Log, and is created
+                // under a lock, so threads reading it first at once share one Logger.
+                lock (logLocker)
+                {
+                    if (_Log == null) _Log = new Logger(Assembly.GetCallingAssembly());
+                }
                 return _Log;
             }
         }

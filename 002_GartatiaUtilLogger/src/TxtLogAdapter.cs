@@ -77,6 +77,7 @@ namespace Gartatia.Util.Logger
             finally
             {
                 ms.ReleaseMutex();
+                ms.Dispose();
             }
             return true;
         }

@@ -102,6 +102,7 @@ namespace Gartatia.Util.Logger
                 finally
                 {
                     ms.ReleaseMutex();
+                    ms.Dispose();
                 }
             }
         }
@@ -118,9 +119,8 @@ namespace Gartatia.Util.Logger
                 ms.WaitOne();
                 using (FileStream fileStream = new FileStream(fileName, FileMode.Append, FileAccess.Write, FileShare.Write))
                 {
-                    // Encoding.Default is the system ANSI code page, while the wrapper declares
-                    // utf-8; non-ASCII text may then read wrongly.
-                    using (XmlTextWriter writer = new XmlTextWriter(fileStream, Encoding.Default))
+                    // UTF-8, as the wrapper declares, whatever the system's code page.
+                    using (XmlTextWriter writer = new XmlTextWriter(fileStream, Encoding.UTF8))
                     {
                         writer.WriteStartElement("Log");
                         writer.WriteStartElement("Time");
@@ -145,6 +145,7 @@ namespace Gartatia.Util.Logger
             finally
             {
                 ms.ReleaseMutex();
+                ms.Dispose();
             }
             return true;
         }
