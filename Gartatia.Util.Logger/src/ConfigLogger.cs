@@ -12,19 +12,19 @@ namespace Gartatia.Util.Logger
     public class ConfigLogger
     {
 
-        private static bool? _enbaleConsoleLog = null;
+        private static bool? _enableConsoleLog = null;
         public static bool EnableConsoleLog
         {
             get
             {
                 // A missing key gives null, which Convert.ToBoolean turns into false; a value
                 // other than "true" or "false" throws FormatException.
-                if (!_enbaleConsoleLog.HasValue) _enbaleConsoleLog = Convert.ToBoolean(ConfigurationManager.AppSettings["EnableConsoleLog"]);
-                return _enbaleConsoleLog.Value;
+                if (!_enableConsoleLog.HasValue) _enableConsoleLog = Convert.ToBoolean(ConfigurationManager.AppSettings["EnableConsoleLog"]);
+                return _enableConsoleLog.Value;
             }
             set
             {
-                _enbaleConsoleLog = value;
+                _enableConsoleLog = value;
             }
         }
 
