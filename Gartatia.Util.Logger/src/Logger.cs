@@ -91,17 +91,14 @@ namespace Gartatia.Util.Logger
 
         internal static string Format(Severity severity, string message, params object[] parameters)
         {
-            string content = Format(message, parameters);
-            string txt = string.Format("{0} {1}: {2}", DateTime.Now, severity, content);
-            return txt;
+            return string.Format("{0} {1}: {2}", DateTime.Now, severity, Format(message, parameters));
         }
 
         internal static string Format(string message, params object[] parameters)
         {
             // With no parameters the message is used as is, so braces in a plain message do not
             // throw.
-            string content = (parameters == null || parameters.Length == 0) ? message : string.Format(message, parameters);
-            return content;
+            return (parameters == null || parameters.Length == 0) ? message : string.Format(message, parameters);
         }
 
         /// <summary>
@@ -128,11 +125,11 @@ namespace Gartatia.Util.Logger
                 }
             }
             // Two rollovers in the same second get the same name and append to one file.
-            string path1 = string.Format("{0}.{1}", DateTime.Now.ToString("yyyyMMddHHmmss"), "TXT");
-            path1 = Path.Combine(path, path1);
+            string newFileName = string.Format("{0}.{1}", DateTime.Now.ToString("yyyyMMddHHmmss"), "TXT");
+            newFileName = Path.Combine(path, newFileName);
             if (result == string.Empty)
             {
-                result = path1;
+                result = newFileName;
             }
             else
             {
@@ -140,7 +137,7 @@ namespace Gartatia.Util.Logger
                 FileInfo fi = new FileInfo(result);
                 if (fi.Length > 1048576)
                 {
-                    result = path1;
+                    result = newFileName;
                 }
             }
             return result;
