@@ -53,9 +53,9 @@ namespace Gartatia.Util.Logger
         /// <summary>
         /// Debug has no event log type of its own and is written as Information.
         /// </summary>
-        private EventLogEntryType ConvertSeverity(Severity Severity)
+        private EventLogEntryType ConvertSeverity(Severity severity)
         {
-            switch (Severity)
+            switch (severity)
             {
                 case Severity.Debug:
                     return EventLogEntryType.Information;
